@@ -227,6 +227,7 @@ namespace SENDSMS
                             strMK = str.ReadLine();
                             strMK = str.ReadLine();
                             iSql = ftn.ObjectToBool(str.ReadLine());
+                            str.Close();
                         }
                         catch (Exception es)
                         {
@@ -306,13 +307,11 @@ namespace SENDSMS
                 sqlKetnoi.Close();
                 sqlKetnoi.Dispose();
 
-                // strSQLFile is reused here, so from this point on it points at the phone file
-                // rather than the login file.
-                strSQLFile = Application.StartupPath.TrimEnd('\\') + @"\CONNECTPHONE.BSC";
+                string strPhoneFile = Application.StartupPath.TrimEnd('\\') + @"\CONNECTPHONE.BSC";
 
-                if (System.IO.File.Exists(strSQLFile))
+                if (System.IO.File.Exists(strPhoneFile))
                 {
-                    StreamReader str = System.IO.File.OpenText(strSQLFile);
+                    StreamReader str = System.IO.File.OpenText(strPhoneFile);
                     try
                     {
                         port = ftn.ObjectToInt(str.ReadLine());
@@ -361,6 +360,7 @@ namespace SENDSMS
                         }
                     }
                 } while (bRetry);
+                timeRead.Enabled = true;
             }
             catch (Exception e1)
             {
@@ -486,20 +486,21 @@ namespace SENDSMS
                                     }
                                     catch (Exception ex)
                                     {
-                                        // The UCS2 retry sends the text in pieces of 140
-                                        // characters, each as a separate, unlinked message. A
-                                        // 300-character text goes out as 140 + 140 + 20.
-                                        if (sContent.Length > 140)
+                                        // The UCS2 retry sends the text in pieces of 70
+                                        // characters (140 octets), each as a separate, unlinked
+                                        // message. A 300-character text goes out as
+                                        // 70 + 70 + 70 + 70 + 20.
+                                        if (sContent.Length > 70)
                                         {
                                             string sPart = sContent;
-                                            while (sPart.Length > 140)
+                                            while (sPart.Length > 70)
                                             {
-                                                pdu = new SmsSubmitPdu(sPart.Substring(0, 140), arrDiachi[i], "", (byte)8);
+                                                pdu = new SmsSubmitPdu(sPart.Substring(0, 70), arrDiachi[i], "", (byte)8);
                                                 CommSetting.comm.SendMessage(pdu);
-                                                sPart = sPart.Substring(140);
+                                                sPart = sPart.Substring(70);
                                             }
                                             // This sends the remainder left after the loop, which
-                                            // is between 1 and 140 characters.
+                                            // is between 1 and 70 characters.
                                             pdu = new SmsSubmitPdu(sPart, arrDiachi[i], "", (byte)8);
                                             CommSetting.comm.SendMessage(pdu);
                                         }
