@@ -30,6 +30,7 @@ namespace SENDSMS.Tests
                         Set(dialog, "txtDatabase", "VPAR_CRM");
                         Set(dialog, "txtTaikhoan", "sa");
                         Set(dialog, "txtMatkhau", Fixture.Password);
+                        ((CheckBox)Fixture.Field(dialog, "chkSqlLogin")).Checked = true;
                         Fixture.WhenShown<VparFromD.frmMessage>(message => { shown = true; message.Close(); });
                         Fixture.Call(dialog, "btnOK_Click", null, EventArgs.Empty);
                     });
