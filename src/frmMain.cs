@@ -486,28 +486,38 @@ namespace SENDSMS
                                     }
                                     catch (Exception ex)
                                     {
-                                        // The UCS2 retry sends the text in pieces of 70
-                                        // characters (140 octets), each as a separate, unlinked
-                                        // message. A 300-character text goes out as
-                                        // 70 + 70 + 70 + 70 + 20.
-                                        if (sContent.Length > 70)
+                                        try
                                         {
-                                            string sPart = sContent;
-                                            while (sPart.Length > 70)
+                                            // The UCS2 retry sends the text in pieces of 70
+                                            // characters (140 octets), each as a separate, unlinked
+                                            // message. A 300-character text goes out as
+                                            // 70 + 70 + 70 + 70 + 20.
+                                            if (sContent.Length > 70)
                                             {
-                                                pdu = new SmsSubmitPdu(sPart.Substring(0, 70), arrDiachi[i], "", (byte)8);
+                                                string sPart = sContent;
+                                                while (sPart.Length > 70)
+                                                {
+                                                    pdu = new SmsSubmitPdu(sPart.Substring(0, 70), arrDiachi[i], "", (byte)8);
+                                                    CommSetting.comm.SendMessage(pdu);
+                                                    sPart = sPart.Substring(70);
+                                                }
+                                                // This sends the remainder left after the loop, which
+                                                // is between 1 and 70 characters.
+                                                pdu = new SmsSubmitPdu(sPart, arrDiachi[i], "", (byte)8);
                                                 CommSetting.comm.SendMessage(pdu);
-                                                sPart = sPart.Substring(70);
                                             }
-                                            // This sends the remainder left after the loop, which
-                                            // is between 1 and 70 characters.
-                                            pdu = new SmsSubmitPdu(sPart, arrDiachi[i], "", (byte)8);
-                                            CommSetting.comm.SendMessage(pdu);
+                                            else
+                                            {
+                                                pdu = new SmsSubmitPdu(sContent, arrDiachi[i], "", (byte)8);
+                                                CommSetting.comm.SendMessage(pdu);
+                                            }
                                         }
-                                        else
+                                        catch (Exception ex2)
                                         {
-                                            pdu = new SmsSubmitPdu(sContent, arrDiachi[i], "", (byte)8);
-                                            CommSetting.comm.SendMessage(pdu);
+                                            // A failed retry, such as when the phone no longer
+                                            // answers, is only shown to the user, as in the
+                                            // scheduled branch, so the timer is turned back on.
+                                            MessageBox.Show(ex2.Message);
                                         }
                                     }  
                                 }
@@ -608,24 +618,32 @@ namespace SENDSMS
                         //Tạo kết nối SQL
                         SqlConnection sqlKetnoi = new SqlConnection(strKetnoi);
                         sqlKetnoi.Open();
-                        SqlCommand cmd = new SqlCommand();
-                        cmd.Connection = sqlKetnoi;
-                        SqlTransaction myTrans;
-                        myTrans = sqlKetnoi.BeginTransaction();
-                        cmd.Transaction = myTrans;
-                        // The reply is stored as type 3 with TINHTRANG=1, so the send timer, which
-                        // only reads TINHTRANG=0, never treats it as outgoing.
-                        sSql = "INSERT INTO TH_SMS(ID_DTTC,ID_LOAISMS,NGAYGUI_SMS,NOIDUNG_SMS,TINHTRANG,MAKS) VALUES(@ID_DTTC,@ID_LOAISMS,@NGAYGUI_SMS,@NOIDUNG_SMS,@TINHTRANG,@MAKS)";
-                        cmd = new SqlCommand(sSql, sqlKetnoi, myTrans);
-                        cmd.Parameters.Add("@ID_DTTC", SqlDbType.Int).Value = ftn.ObjectToInt(dtbKH.Rows[0]["NGUOIDUNG1"]);
-                        cmd.Parameters.Add("@ID_LOAISMS", SqlDbType.Int).Value = 3;
-                        cmd.Parameters.Add("@NGAYGUI_SMS", SqlDbType.DateTime).Value = deliverPdu.SCTimestamp.ToDateTime();
-                        cmd.Parameters.Add("@NOIDUNG_SMS", SqlDbType.NVarChar).Value = deliverPdu.UserDataText;
-                        cmd.Parameters.Add("@TINHTRANG", SqlDbType.Bit).Value = 1;
-                        cmd.Parameters.Add("@MAKS", SqlDbType.NVarChar).Value = strMaks;
-                        cmd.ExecuteNonQuery();
-                        myTrans.Commit();
-                        sqlKetnoi.Close();
+                        // Closing in finally also releases the connection, and rolls the
+                        // transaction back, when the insert or the commit throws.
+                        try
+                        {
+                            SqlCommand cmd = new SqlCommand();
+                            cmd.Connection = sqlKetnoi;
+                            SqlTransaction myTrans;
+                            myTrans = sqlKetnoi.BeginTransaction();
+                            cmd.Transaction = myTrans;
+                            // The reply is stored as type 3 with TINHTRANG=1, so the send timer, which
+                            // only reads TINHTRANG=0, never treats it as outgoing.
+                            sSql = "INSERT INTO TH_SMS(ID_DTTC,ID_LOAISMS,NGAYGUI_SMS,NOIDUNG_SMS,TINHTRANG,MAKS) VALUES(@ID_DTTC,@ID_LOAISMS,@NGAYGUI_SMS,@NOIDUNG_SMS,@TINHTRANG,@MAKS)";
+                            cmd = new SqlCommand(sSql, sqlKetnoi, myTrans);
+                            cmd.Parameters.Add("@ID_DTTC", SqlDbType.Int).Value = ftn.ObjectToInt(dtbKH.Rows[0]["NGUOIDUNG1"]);
+                            cmd.Parameters.Add("@ID_LOAISMS", SqlDbType.Int).Value = 3;
+                            cmd.Parameters.Add("@NGAYGUI_SMS", SqlDbType.DateTime).Value = deliverPdu.SCTimestamp.ToDateTime();
+                            cmd.Parameters.Add("@NOIDUNG_SMS", SqlDbType.NVarChar).Value = deliverPdu.UserDataText;
+                            cmd.Parameters.Add("@TINHTRANG", SqlDbType.Bit).Value = 1;
+                            cmd.Parameters.Add("@MAKS", SqlDbType.NVarChar).Value = strMaks;
+                            cmd.ExecuteNonQuery();
+                            myTrans.Commit();
+                        }
+                        finally
+                        {
+                            sqlKetnoi.Close();
+                        }
                         // The inserted row is read back by its MAKS code to get its key. Column 0
                         // of that row is used as the TH_SMS id.
                         sSql = "SELECT * FROM TH_SMS WHERE MAKS=N'" + (strMaks ?? "").Replace("'", "''") + "'";

@@ -76,7 +76,7 @@ namespace SENDSMS.Tests
             timer.Tick += delegate
             {
                 foreach (Form form in Application.OpenForms)
-                    if (form is T && form.Visible)
+                    if (form is T && form.Visible && form.Modal)
                     {
                         timer.Dispose();
                         act((T)form);

@@ -44,6 +44,15 @@ namespace SENDSMS.Tests
                 Assert.Equal(pieces.Select(p => "0901\t8\t" + p).Concat(pieces.Select(p => "0902\t8\t" + p)).Concat(new[] { "0903\t0\tHello {ok}" }), Sent());
                 Assert.Equal(0, Rows("SELECT * FROM TH_SMS WHERE TINHTRANG=0").Rows.Count);
                 Assert.True(((Timer)Fixture.Field(form, "timeSMS")).Enabled);
+
+                // A phone that no longer answers: the failure is shown and sending goes on.
+                CommSetting.comm.Close();
+                Fixture.Sql("INSERT INTO TH_SMS(NGUOINHAN,NOIDUNG_SMS,TINHTRANG,SMSHENGIO) VALUES('0907','Unplugged',0,0)");
+                bool shown = false;
+                Fixture.WhenShown<Form>(box => { shown = true; box.Close(); });
+                Tick(form);
+                Assert.True(shown);
+                Assert.True(((Timer)Fixture.Field(form, "timeSMS")).Enabled);
             }
         }
 
