@@ -278,7 +278,7 @@ namespace SENDSMS
                 }
                 else
                 {
-                    Chuoi = @"Data Source=.\SQLEXPRESS;AttachDbFilename=|DataDirectory|VPAR_CRM_MAU.mdf;Integrated Security=True;Connect Timeout=30;User Instance=True"; ;
+                    Chuoi = @"Data Source=.\SQLEXPRESS;AttachDbFilename=|DataDirectory|VPAR_CRM_MAU.mdf;Integrated Security=True;Connect Timeout=30;User Instance=True";
                 }
             }
             catch
@@ -481,7 +481,7 @@ namespace SENDSMS
                                         // default alphabet. If the text cannot be encoded that
                                         // way, the constructor or the send throws, and the catch
                                         // below retries with scheme 8 (UCS2).
-                                        pdu = new SmsSubmitPdu(sContent, arrDiachi[i], "", (byte)0);
+                                        pdu = new SmsSubmitPdu(sContent, arrDiachi[i], "", 0);
                                         CommSetting.comm.SendMessage(pdu);
                                     }
                                     catch (Exception ex)
@@ -497,18 +497,18 @@ namespace SENDSMS
                                                 string sPart = sContent;
                                                 while (sPart.Length > 70)
                                                 {
-                                                    pdu = new SmsSubmitPdu(sPart.Substring(0, 70), arrDiachi[i], "", (byte)8);
+                                                    pdu = new SmsSubmitPdu(sPart.Substring(0, 70), arrDiachi[i], "", 8);
                                                     CommSetting.comm.SendMessage(pdu);
                                                     sPart = sPart.Substring(70);
                                                 }
                                                 // This sends the remainder left after the loop, which
                                                 // is between 1 and 70 characters.
-                                                pdu = new SmsSubmitPdu(sPart, arrDiachi[i], "", (byte)8);
+                                                pdu = new SmsSubmitPdu(sPart, arrDiachi[i], "", 8);
                                                 CommSetting.comm.SendMessage(pdu);
                                             }
                                             else
                                             {
-                                                pdu = new SmsSubmitPdu(sContent, arrDiachi[i], "", (byte)8);
+                                                pdu = new SmsSubmitPdu(sContent, arrDiachi[i], "", 8);
                                                 CommSetting.comm.SendMessage(pdu);
                                             }
                                         }
@@ -552,7 +552,7 @@ namespace SENDSMS
                                         {
                                             // Scheduled sends use only scheme 0 and have no UCS2
                                             // retry. A failure is only shown to the user.
-                                            pdu = new SmsSubmitPdu(sContent, arrDiachi[i], "", (byte)0);
+                                            pdu = new SmsSubmitPdu(sContent, arrDiachi[i], "", 0);
                                             CommSetting.comm.SendMessage(pdu);
                                         }
                                         catch (Exception ex)
@@ -575,8 +575,7 @@ namespace SENDSMS
         /// </summary>
         private string GetMessageStorage()
         {
-            string storage = string.Empty;
-            storage = "SM";
+            string storage = "SM";
             if (storage.Length == 0)
                 storage = "ME";
             if (storage.Length == 0)
