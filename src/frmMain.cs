@@ -38,7 +38,7 @@ namespace SENDSMS
         string sKieuKN = "";
         int iMau = 0;
         string sTaikhoangui = "";
-        bool iSql = false;
+        bool bSqlExpress = false;
         string strSQLFile = "";
         string strKetnoi = "";
         int port = 0;
@@ -226,7 +226,7 @@ namespace SENDSMS
                             iMau = ftn.ObjectToInt(str.ReadLine());
                             strMK = str.ReadLine();
                             strMK = str.ReadLine();
-                            iSql = ftn.ObjectToBool(str.ReadLine());
+                            bSqlExpress = ftn.ObjectToBool(str.ReadLine());
                             str.Close();
                         }
                         catch (Exception es)
@@ -258,8 +258,8 @@ namespace SENDSMS
                     // user id and password.
                     if (sKieuKN == "1")
                     {//Khi chạy ở mạng LAN
-                        // iSql appends the named instance SQLEXPRESS to the server name.
-                        if (iSql)
+                        // bSqlExpress appends the named instance SQLEXPRESS to the server name.
+                        if (bSqlExpress)
                             Chuoi = "Persist Security Info = True;data source=" + sServerName + "\\SQLEXPRESS";
                         else
                             Chuoi = "Persist Security Info = True;data source=" + sServerName;
@@ -270,7 +270,7 @@ namespace SENDSMS
                     }
                     else
                     {
-                        if (iSql)
+                        if (bSqlExpress)
                             Chuoi = "Server=" + sServerName + "\\SQLEXPRESS;Database=" + sDataBaseName + ";User ID=" + sTaikhoan + ";Password=" + sMatkhau + ";Integrated Security=SSPI";
                         else
                             Chuoi = "Server=" + sServerName + ";Database=" + sDataBaseName + ";User ID=" + sTaikhoan + ";Password=" + sMatkhau + ";Integrated Security=SSPI";
